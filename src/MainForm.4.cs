@@ -220,6 +220,14 @@ namespace FastCat.Views.MainViews
         // 直连 Cloudflare 测速
         void AddSpeedTestMenu()
         {
+            try
+            {
+                if (查看ToolStripMenuItem == null) return;
+                var item = new ToolStripMenuItem("测速");
+                item.Click += OnSpeedTestMenuClick;
+                查看ToolStripMenuItem.DropDownItems.Add(item);
+            }
+            catch { }
         }
 
         void OnSpeedTestMenuClick(object s, EventArgs e)

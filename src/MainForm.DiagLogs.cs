@@ -15,7 +15,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Azylee.WinformSkin.FormUI.Toast;
-using USBManager.Utils;
 
 namespace FastCat.Views.MainViews
 {

@@ -9,8 +9,6 @@ using System.Net;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
-using Azylee.Core.Utils;
-using USBManager.Models;
 
 namespace FastCat.Views.MainViews
 {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Management;
-using FastCat.Commons;
-using FastCat.Commons.Etx;
 using FastCat.Models.USBDeviceModels;
 using FastCat.Views.MainViews;
-using USBManager.Models;
 
 namespace FastCat.Modules.USBModule
 {
