@@ -8,6 +8,7 @@
  *   FASTCAT_CORE_INTERVAL_MS  pause between lines (500 when unset)
  *   FASTCAT_CORE_DRIVER_BUSY, FASTCAT_CORE_AOA_CANDIDATE, FASTCAT_CORE_IOS_DEVICES
  *                             what the matching queries return (0 when unset)
+ * A start call begins a replay when none is running; fastcat_stop_usb and fastcat_stop_all end it.
  * The secondary mode is a small state machine: Idle (0) or Connected (4).
  */
 #include <pthread.h>
@@ -21,8 +22,8 @@ typedef void (*log_callback)(const char *tag, const char *line);
 
 static log_callback callback;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int replay_started;
-static volatile int replay_stopped;
+static int replay_running;
+static volatile int replay_generation;
 static int secondary_state;
 static int kill_switch_active;
 static char last_error[256];
@@ -47,34 +48,37 @@ static int env_int(const char *name)
 
 static void *replay(void *arg)
 {
-    (void)arg;
+    int generation = (int)(intptr_t)arg;
     const char *path = getenv("FASTCAT_CORE_SCRIPT");
     const char *interval_text = getenv("FASTCAT_CORE_INTERVAL_MS");
     long interval = interval_text ? atol(interval_text) : 500;
     FILE *script = path ? fopen(path, "r") : NULL;
-    if (!script) return NULL;
     char buffer[4096];
-    while (!replay_stopped && fgets(buffer, sizeof buffer, script)) {
+    while (script && generation == replay_generation && fgets(buffer, sizeof buffer, script)) {
         buffer[strcspn(buffer, "\r\n")] = 0;
         char *tab = strchr(buffer, '\t');
         if (!tab) continue;
         *tab = 0;
         if (strcmp(buffer, "sleep") == 0) { sleep_ms(atol(tab + 1)); continue; }
         sleep_ms(interval);
-        if (replay_stopped) break;
+        if (generation != replay_generation) break;
         emit(buffer, tab + 1);
     }
-    fclose(script);
+    if (script) fclose(script);
+    pthread_mutex_lock(&lock);
+    if (generation == replay_generation) replay_running = 0;
+    pthread_mutex_unlock(&lock);
     return NULL;
 }
 
 static void start_replay(void)
 {
     pthread_mutex_lock(&lock);
-    if (!replay_started) {
+    if (!replay_running) {
         pthread_t thread;
-        replay_started = 1;
-        if (pthread_create(&thread, NULL, replay, NULL) == 0) pthread_detach(thread);
+        replay_running = 1;
+        if (pthread_create(&thread, NULL, replay, (void *)(intptr_t)replay_generation) == 0) pthread_detach(thread);
+        else replay_running = 0;
     }
     pthread_mutex_unlock(&lock);
 }
@@ -93,8 +97,16 @@ int fastcat_start_relay(uint16_t port)
 int fastcat_start_rndis(void) { start_replay(); return 0; }
 int fastcat_start_ios(void) { start_replay(); return 0; }
 int fastcat_start_usb(void) { start_replay(); return 0; }
-void fastcat_stop_usb(void) { replay_stopped = 1; }
-void fastcat_stop_all(void) { replay_stopped = 1; }
+static void stop_replay(void)
+{
+    pthread_mutex_lock(&lock);
+    replay_generation++;
+    replay_running = 0;
+    pthread_mutex_unlock(&lock);
+}
+
+void fastcat_stop_usb(void) { stop_replay(); }
+void fastcat_stop_all(void) { stop_replay(); }
 
 int fastcat_android_driver_busy(void) { return env_int("FASTCAT_CORE_DRIVER_BUSY"); }
 int fastcat_aoa_candidate_present(void) { return env_int("FASTCAT_CORE_AOA_CANDIDATE"); }

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Azylee.WinformSkin.FormUI.Toast;
+using FastCat.Views.MainViews;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FastCat.Tests
+{
+    /// <summary>Runs test bodies on one UI thread, as the program runs on one.</summary>
+    static class Ui
+    {
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            var thread = new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        public static void Run(Action body)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                work.Add(() => { try { body(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) throw new Exception(error.Message, error);
+        }
+
+        /// <summary>Pumps the UI thread's messages until the condition holds.</summary>
+        public static void PumpUntil(Func<bool> condition, int timeoutMs = 10000, string what = "condition")
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) throw new TimeoutException("timed out waiting for " + what);
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        public static void Pump(int ms) { var until = DateTime.UtcNow.AddMilliseconds(ms); PumpUntil(() => DateTime.UtcNow > until, ms + 1000); }
+    }
+
+    /// <summary>Reads and calls the program's private members.</summary>
+    static class Priv
+    {
+        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static FieldInfo Field(Type t, string name)
+        {
+            for (; t != null; t = t.BaseType) { var f = t.GetField(name, All); if (f != null) return f; }
+            throw new MissingFieldException(name);
+        }
+
+        public static T Get<T>(object target, string name) => (T)Field(target.GetType(), name).GetValue(target);
+        public static T Static<T>(Type type, string name) => (T)Field(type, name).GetValue(null);
+        public static void Set(object target, string name, object value) => Field(target.GetType(), name).SetValue(target, value);
+
+        public static object Call(object target, string name, params object[] args) => CallOn(target.GetType(), target, name, args);
+        public static object CallStatic(Type type, string name, params object[] args) => CallOn(type, null, name, args);
+
+        static object CallOn(Type type, object target, string name, object[] args)
+        {
+            var method = type.GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+    }
+
+    /// <summary>Answers the modal boxes that the program shows, and keeps what they said.</summary>
+    sealed class ModalAnswerer : IDisposable
+    {
+        public readonly List<string> Seen = new List<string>();
+        readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+
+        public ModalAnswerer(DialogResult answer, params Form[] keepOpen)
+        {
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Modal || keepOpen.Contains(form)) continue;
+                    Seen.Add(form.Text + "|" + MessageText(form));
+                    form.DialogResult = answer;
+                }
+            };
+            timer.Start();
+        }
+
+        static string MessageText(Form form)
+        {
+            var field = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return field == null ? "" : Convert.ToString(field.GetValue(form));
+        }
+
+        public void Dispose() { timer.Stop(); timer.Dispose(); }
+    }
+
+    /// <summary>The program as Program.Main starts it, against the stand-ins on this machine.</summary>
+    static class Harness
+    {
+        public static readonly string State = Environment.GetEnvironmentVariable("FASTCAT_STANDIN_STATE") ?? Path.Combine(Path.GetTempPath(), "fastcat-standin");
+
+        public static void WriteState(string name, string text)
+        {
+            string path = Path.Combine(State, name);
+            if (text == null) File.Delete(path); else File.WriteAllText(path, text);
+        }
+
+        public static MainForm OpenMainForm()
+        {
+            var form = new MainForm();
+            AppState.MainUI = form;
+            AppState.Toast = AppState.Toast ?? new ToastForm();
+            form.Show();
+            Ui.PumpUntil(() => !Priv.Get<bool>(form, "_startupUpdateGatePending"), 15000, "the startup update gate");
+            return form;
+        }
+
+        public static void Close(MainForm form)
+        {
+            Priv.Set(form, "_reallyExit", true);
+            form.Close();
+            form.Dispose();
+            Application.DoEvents();
+        }
+
+        public static void WithMainForm(Action<MainForm> body)
+        {
+            Ui.Run(() =>
+            {
+                var form = OpenMainForm();
+                try { body(form); }
+                finally { Close(form); }
+            });
+        }
+
+        public static string Pill(MainForm form) => Priv.Get<Label>(form, "lblStatusPill").Text;
+
+        public static ToolStripMenuItem MenuItem(MainForm form, string top, string text)
+        {
+            var menu = Priv.Get<MenuStrip>(form, "MSMain");
+            var topItem = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == top);
+            return topItem.DropDownItems.OfType<ToolStripMenuItem>().FirstOrDefault(i => i.Text == text);
+        }
+
+        /// <summary>Plays core lines through FastCatCore into the form, as the core hands them over.</summary>
+        public static void PlayCore(MainForm form, params string[] lines)
+        {
+            string script = Path.Combine(Path.GetTempPath(), "fastcat-core-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(script, lines);
+            Environment.SetEnvironmentVariable("FASTCAT_CORE_SCRIPT", script);
+            Environment.SetEnvironmentVariable("FASTCAT_CORE_INTERVAL_MS", "10");
+            FastCatCore.StopAll();
+            FastCatCore.Init((tag, line) => Priv.Call(form, "OnCoreLine", tag, line));
+            FastCatCore.StartUsb();
+        }
+    }
+}
