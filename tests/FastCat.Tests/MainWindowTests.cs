@@ -29,5 +29,59 @@ namespace FastCat.Tests
                 Assert.True(Priv.Get<bool>(form, "_diagRunning"));
             });
         }
+    
+        [Fact]
+        public void Job6_LightThemeRecoloursWindowAndRebuildsRows()
+        {
+            Harness.WithMainForm(form =>
+            {
+                Harness.MenuItem(form, "主题", "浅色").PerformClick();
+                Assert.Equal(System.Drawing.Color.FromArgb(244, 246, 249), form.BackColor);
+                Assert.Equal(System.Drawing.Color.FromArgb(30, 34, 40), Priv.Get<Label>(form, "uiTitle").ForeColor);
+                Assert.StartsWith("light", Priv.Get<string>(form, "renderedDeviceSignature"));
+                Assert.True(Harness.MenuItem(form, "主题", "浅色").Checked);
+                Assert.False(Harness.MenuItem(form, "主题", "深色").Checked);
+
+                Harness.MenuItem(form, "主题", "深色").PerformClick();
+                Assert.Equal(System.Drawing.Color.FromArgb(15, 17, 21), form.BackColor);
+                Assert.StartsWith("dark", Priv.Get<string>(form, "renderedDeviceSignature"));
+            });
+        }
+
+        [Fact]
+        public void Job12_CloseHidesToTrayOnceRememberedAndExitStopsEverything()
+        {
+            Registry.CurrentUser.CreateSubKey(@"Software\FastCat").DeleteValue("TrayHintShown", false);
+            Ui.Run(() =>
+            {
+                var form = Harness.OpenMainForm();
+                try
+                {
+                    form.Close();
+                    Application.DoEvents();
+                    Assert.False(form.IsDisposed, "disposed");
+                    Assert.False(form.Visible, "visible");
+                    Assert.True(Priv.Get<bool>(form, "_trayHintShown"));
+                    Assert.Equal(1, Registry.CurrentUser.OpenSubKey(@"Software\FastCat").GetValue("TrayHintShown"));
+
+                    var tray = Priv.Get<NotifyIcon>(form, "_trayIcon");
+                    tray.ContextMenuStrip.Items[0].PerformClick();
+                    Assert.True(form.Visible);
+                    Assert.True(form.ShowInTaskbar);
+
+                    tray.ContextMenuStrip.Items[1].PerformClick();
+                    Application.DoEvents();
+                    Assert.False(Priv.Get<bool>(form, "_diagRunning"), "diag");
+                    Assert.True(Priv.Get<bool>(form, "shuttingDown"));
+                    Assert.False(form.Visible, "closed");
+                }
+                finally { Harness.Close(form); }
+
+                // The balloon is remembered across starts.
+                var again = Harness.OpenMainForm();
+                try { Assert.True(Priv.Get<bool>(again, "_trayHintShown")); }
+                finally { Harness.Close(again); }
+            });
+        }
     }
 }

@@ -84,15 +84,15 @@ namespace FastCat.Tests
         public readonly List<string> Seen = new List<string>();
         readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
 
-        public ModalAnswerer(DialogResult answer, params Form[] keepOpen)
+        public ModalAnswerer(DialogResult answer, Func<Form, bool> handle = null)
         {
             timer.Tick += delegate
             {
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (!form.Modal || keepOpen.Contains(form)) continue;
+                    if (!form.Modal || form.IsDisposed || !form.Visible) continue;
                     Seen.Add(form.Text + "|" + MessageText(form));
-                    form.DialogResult = answer;
+                    if (handle == null || !handle(form)) form.DialogResult = answer;
                 }
             };
             timer.Start();
@@ -112,8 +112,50 @@ namespace FastCat.Tests
     {
         public static readonly string State = Environment.GetEnvironmentVariable("FASTCAT_STANDIN_STATE") ?? Path.Combine(Path.GetTempPath(), "fastcat-standin");
 
+        static Harness()
+        {
+            Reset();
+            WriteState("update", null);
+            WriteState("loc", null);
+        }
+
+        /// <summary>No USB device and no core script unless a test plays one.</summary>
+        static void Reset()
+        {
+            Environment.SetEnvironmentVariable("FASTCAT_USB_SYSFS", TempDir());
+            Environment.SetEnvironmentVariable("FASTCAT_CORE_SCRIPT", null);
+        }
+
+        /// <summary>Plugs in Android phones (Google's vendor id) with these serials.</summary>
+        public static string PlugAndroid(params string[] serials)
+        {
+            string sysfs = TempDir();
+            for (int i = 0; i < serials.Length; i++) AddUsbDevice(sysfs, "1-" + (i + 1), "18d1", "4ee7", serials[i]);
+            Environment.SetEnvironmentVariable("FASTCAT_USB_SYSFS", sysfs);
+            return sysfs;
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "fastcat-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>A USB device folder as sysfs shows it.</summary>
+        public static string AddUsbDevice(string sysfs, string name, string vid, string pid, string serial)
+        {
+            string dir = Path.Combine(sysfs, name);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "idVendor"), vid + "\n");
+            File.WriteAllText(Path.Combine(dir, "idProduct"), pid + "\n");
+            if (serial != null) File.WriteAllText(Path.Combine(dir, "serial"), serial + "\n");
+            return dir;
+        }
+
         public static void WriteState(string name, string text)
         {
+            Directory.CreateDirectory(State);
             string path = Path.Combine(State, name);
             if (text == null) File.Delete(path); else File.WriteAllText(path, text);
         }
@@ -134,6 +176,7 @@ namespace FastCat.Tests
             form.Close();
             form.Dispose();
             Application.DoEvents();
+            Reset();
         }
 
         public static void WithMainForm(Action<MainForm> body)
