@@ -24,7 +24,7 @@ fastcat_start_servers() {
   python3 "$FASTCAT_ROOT/stubs/servers.py" "$FASTCAT_WORK/state" \
     --cert "$FASTCAT_WORK/certs/server.crt" --key "$FASTCAT_WORK/certs/server.key" > "$FASTCAT_WORK/servers.log" 2>&1 &
   FASTCAT_SERVERS_PID=$!
-  for _ in $(seq 50); do grep -q ready "$FASTCAT_WORK/servers.log" 2>/dev/null && return 0; sleep 0.1; done
+  for _ in $(seq 50); do grep -q "servers ready" "$FASTCAT_WORK/servers.log" 2>/dev/null && return 0; sleep 0.1; done
   cat "$FASTCAT_WORK/servers.log"; return 1
 }
 
