@@ -13,7 +13,7 @@ dotnet build "$FASTCAT_ROOT/tests/FastCat.Tests" -nologo -v q || exit 1
 out="$FASTCAT_ROOT/tests/FastCat.Tests/bin/Debug/net48"
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 cd "$out"
-mono "$runner" FastCat.Tests.dll -parallel none -noshadow -noappdomain -xml "$FASTCAT_WORK/results.xml" "$@" 2>&1 | grep -v '^X11 Error\|^  Error: BadMatch\|^  Request: \|^  Resource ID\|^  Serial: \|^  Hwnd: \|^  Control: \|^$'
+timeout 1800 mono "$runner" FastCat.Tests.dll -parallel none -noshadow -noappdomain -xml "$FASTCAT_WORK/results.xml" "$@" 2>&1 | grep -v '^X11 Error\|^  Error: BadMatch\|^  Request: \|^  Resource ID\|^  Serial: \|^  Hwnd: \|^  Control: \|^$'
 status=${PIPESTATUS[0]}
 python3 - "$FASTCAT_WORK/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET

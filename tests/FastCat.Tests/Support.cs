@@ -112,8 +112,11 @@ namespace FastCat.Tests
     {
         public static readonly string State = Environment.GetEnvironmentVariable("FASTCAT_STANDIN_STATE") ?? Path.Combine(Path.GetTempPath(), "fastcat-standin");
 
+        public const string AppleUsbKey = @"SYSTEM\CurrentControlSet\Enum\USB\VID_05AC&PID_12A8";
+
         static Harness()
         {
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(AppleUsbKey, false);
             Reset();
             WriteState("update", null);
             WriteState("loc", null);

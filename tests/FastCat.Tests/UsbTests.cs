@@ -55,11 +55,10 @@ namespace FastCat.Tests
         [Fact]
         public void Job14_AppleDeviceWithoutItsServiceOpensTheDriverDialog()
         {
-            const string key = @"SYSTEM\CurrentControlSet\Enum\USB\VID_05AC&PID_12A8";
-            Registry.LocalMachine.CreateSubKey(key).Dispose();
+            Registry.LocalMachine.CreateSubKey(Harness.AppleUsbKey).Dispose();
             try
             {
-                Harness.WithMainForm(form =>
+                Ui.Run(() =>
                 {
                     Form dialog = null;
                     bool rounded = false;
@@ -70,12 +69,16 @@ namespace FastCat.Tests
                         rounded = f.Region != null;
                         return false;
                     }))
-                        Ui.PumpUntil(() => dialog != null, 10000, "the Apple driver dialog");
+                    {
+                        var form = Harness.OpenMainForm();
+                        try { Ui.PumpUntil(() => dialog != null, 10000, "the Apple driver dialog"); }
+                        finally { Harness.Close(form); }
+                    }
                     Assert.Equal("缺少 Apple 设备驱动", dialog.Text);
                     Assert.True(rounded);
                 });
             }
-            finally { Registry.LocalMachine.DeleteSubKeyTree(key, false); }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(Harness.AppleUsbKey, false); }
         }
 
         [Fact]
