@@ -145,7 +145,8 @@ namespace FastCat.Views.MainViews
                 string version = manifest["version"], url, mandatory;
                 manifest.TryGetValue("url", out url);
                 manifest.TryGetValue("mandatory", out mandatory);
-                if (IsNewerVersion(version) && mandatory == "1")
+                bool newer = IsNewerVersion(version);
+                if (newer && mandatory == "1")
                 {
                     _mandatoryUpdateDetected = true;
                     FastCatCore.StopAll();
@@ -154,7 +155,7 @@ namespace FastCat.Views.MainViews
                         "需要更新", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                         OpenUpdateUrl(url);
                 }
-                else if (IsNewerVersion(version))
+                else if (newer)
                 {
                     if (MessageBox.Show(this, "发现新版本 " + version + "，是否打开下载页面？",
                         "检查更新", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)

@@ -62,20 +62,23 @@ namespace FastCat.Tests
                     "sleep\t400",
                     "relay\tAOA mux [SER1] xfer down=5000 up=3000",
                     "sleep\t400",
-                    "relay\tAOA mux [SER1] xfer down=9000 up=5000",
-                    "rndis-host\t[usb] adb gateway up: ADB42",
-                    "rndis-host\trndis adapter index 7 appeared",
-                    "rndis-host\t[rndis_host] [if7] connected to relay",
-                    "sleep\t1500",
-                    "rndis-host\t[rndis_host] [if7] session error: reset",
-                    "relay\tAOA mux [SER1] ended");
+                    "relay\tAOA mux [SER1] xfer down=9000 up=5000");
                 Ui.PumpUntil(() => Device(form, "phone:ser1") != null && Rank(form, "phone:ser1") == 3, 8000, "the AOA phone to connect");
                 var phone = Device(form, "phone:ser1");
                 Assert.Equal("High", Priv.Get<string>(phone, "usbSpeed"));
                 Assert.True(Priv.Get<long>(phone, "downRate") > 0);
                 Assert.Equal("USB 2.0", Priv.CallStatic(typeof(MainForm), "ConnectionBadgeLabel", phone));
+
+                Harness.PlayCore(form,
+                    "rndis-host\t[usb] adb gateway up: ADB42",
+                    "rndis-host\trndis adapter index 7 appeared",
+                    "rndis-host\t[rndis_host] [if7] connected to relay");
                 Ui.PumpUntil(() => Device(form, "rndis_host:if7") != null && Rank(form, "rndis_host:if7") == 3, 5000, "the rndis phone");
-                Assert.Equal(2, Rank(form, "phone:adb42"));
+                Ui.PumpUntil(() => Device(form, "phone:adb42") != null && Rank(form, "phone:adb42") == 2, 5000, "the adb phone");
+
+                Harness.PlayCore(form,
+                    "rndis-host\t[rndis_host] [if7] session error: reset",
+                    "relay\tAOA mux [SER1] ended");
                 Ui.PumpUntil(() => Rank(form, "rndis_host:if7") == 1, 5000, "the link error");
                 Assert.Equal("请在手机打开有线网络", Priv.Get<string>(Device(form, "rndis_host:if7"), "hint"));
                 Ui.PumpUntil(() => Rank(form, "phone:ser1") < 3, 5000, "the AOA phone to end");
