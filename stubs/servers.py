@@ -34,6 +34,7 @@ def read_state(name):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
+    timeout = 60
 
     def log_message(self, fmt, *args):
         pass
@@ -112,6 +113,17 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(404, b"not found")
 
 
+class TLSServer(ThreadingHTTPServer):
+    """Accepts plainly and leaves the TLS handshake to the request's own thread, so one
+    stalled client cannot hold up the others."""
+
+    context = None
+
+    def get_request(self):
+        sock, address = self.socket.accept()
+        return self.context.wrap_socket(sock, server_side=True, do_handshake_on_connect=False), address
+
+
 def main():
     global STATE
     parser = argparse.ArgumentParser()
@@ -125,10 +137,9 @@ def main():
     os.makedirs(STATE, exist_ok=True)
     servers = [ThreadingHTTPServer(("127.0.0.1", args.http_port), Handler)]
     if args.cert:
-        https = ThreadingHTTPServer(("127.0.0.1", args.https_port), Handler)
-        context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-        context.load_cert_chain(args.cert, args.key)
-        https.socket = context.wrap_socket(https.socket, server_side=True)
+        https = TLSServer(("127.0.0.1", args.https_port), Handler)
+        https.context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+        https.context.load_cert_chain(args.cert, args.key)
         servers.append(https)
     for server in servers:
         server.daemon_threads = True

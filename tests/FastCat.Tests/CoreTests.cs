@@ -61,12 +61,13 @@ namespace FastCat.Tests
                     "relay\tAOA mux [SER1] xfer down=1000 up=1000",
                     "sleep\t400",
                     "relay\tAOA mux [SER1] xfer down=5000 up=3000",
+                    "relay\tAOA mux [SER1]: phone READY -> channel 0 connected",
                     "sleep\t400",
                     "relay\tAOA mux [SER1] xfer down=9000 up=5000");
-                Ui.PumpUntil(() => Device(form, "phone:ser1") != null && Rank(form, "phone:ser1") == 3, 8000, "the AOA phone to connect");
+                Ui.PumpUntil(() => Device(form, "phone:ser1") != null && Rank(form, "phone:ser1") == 3
+                    && Priv.Get<long>(Device(form, "phone:ser1"), "downRate") > 0, 8000, "the AOA phone to connect with its rate");
                 var phone = Device(form, "phone:ser1");
                 Assert.Equal("High", Priv.Get<string>(phone, "usbSpeed"));
-                Assert.True(Priv.Get<long>(phone, "downRate") > 0);
                 Assert.Equal("USB 2.0", Priv.CallStatic(typeof(MainForm), "ConnectionBadgeLabel", phone));
 
                 Harness.PlayCore(form,
@@ -191,7 +192,7 @@ namespace FastCat.Tests
         [Fact]
         public void Parsing_XferRatesClampNegativeDeltasAndStoppedPhoneShowsUnconnected()
         {
-            Harness.PlugAndroid("P1");
+            Harness.PlugAndroid("P1", "P2");
             Harness.WithMainForm(form =>
             {
                 Priv.Call(form, "ParseRelayStatus", "relay", "AOA mux [P1]: phone READY -> channel 0 connected");
@@ -204,6 +205,12 @@ namespace FastCat.Tests
                 Priv.Call(form, "RefreshPhoneCards");
                 Assert.Equal(0, Rank(form, "phone:p1"));
                 Assert.Equal("未连接", Priv.Get<string>(phone, "hint"));
+
+                // After a HELLO, two transfers with traffic both ways count as connected without READY.
+                Priv.Call(form, "ParseRelayStatus", "relay", "AOA mux [P2]: phone HELLO -> v2");
+                for (int i = 1; i <= 3; i++)
+                    Priv.Call(form, "ParseRelayStatus", "relay", "AOA mux [P2] xfer down=" + i * 100 + " up=" + i * 50);
+                Assert.Contains("p2", Priv.Get<System.Collections.Generic.HashSet<string>>(form, "phoneConnected"));
             });
         }
 

@@ -112,11 +112,14 @@ namespace FastCat.Tests
     {
         public static readonly string State = Environment.GetEnvironmentVariable("FASTCAT_STANDIN_STATE") ?? Path.Combine(Path.GetTempPath(), "fastcat-standin");
 
-        public const string AppleUsbKey = @"SYSTEM\CurrentControlSet\Enum\USB\VID_05AC&PID_12A8";
+        public static readonly string AppleUsbKey = @"SYSTEM\CurrentControlSet\Enum\USB\VID_05AC&PID_12A8";
 
         static Harness()
         {
             Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(AppleUsbKey, false);
+            // Every form the tests open keeps its driver watcher on a pool thread, as the one
+            // form of the program does; enough threads keep later forms' work from queueing.
+            ThreadPool.SetMinThreads(64, 64);
             Reset();
             WriteState("update", null);
             WriteState("loc", null);

@@ -43,11 +43,13 @@ namespace FastCat.Tests
             Harness.AddUsbDevice(sysfs, "1-3", "05ac", "12a8", "abc");
             Harness.AddUsbDevice(sysfs, "1-4", "05ac", "12a8", "1234ABCD9999");
             Harness.AddUsbDevice(sysfs, "1-5", "04e8", "6860", "Galaxy01");
+            Harness.AddUsbDevice(sysfs, "1-6", "04e8", "6860", "two words");
             Harness.WithMainForm(form =>
             {
                 Poll(form, () => Devices(form).Count == 3, "three cards");
                 var keys = Devices(form).Keys.Cast<string>().OrderBy(k => k).ToArray();
-                // The Xiaomi phone has no serial, so its folder's name stands in; the mouse and the short Apple id get none.
+                // The Xiaomi phone has no serial, so its folder's name stands in; the mouse, the short Apple id
+                // and the id with a space in its serial get none.
                 Assert.Equal(new[] { "ios_host:1234abcd", "phone:1-2", "phone:galaxy01" }, keys.Select(k => k.ToLowerInvariant()));
             });
         }
