@@ -8,6 +8,8 @@ fastcat_install
 dotnet build "$FASTCAT_ROOT/src" -nologo -v q || exit 1
 fastcat_start_servers || exit 1
 fastcat_display
+# On its own Xvfb, a system tray for the tray icon (close hides the window there).
+if [ -n "${FASTCAT_XVFB_PID:-}" ]; then trayer --edge bottom --align right >/dev/null 2>&1 & FASTCAT_TRAY_PID=$!; fi
 trap fastcat_stop EXIT
 echo "stand-in servers' state folder: $FASTCAT_WORK/state (write 'update' or 'loc' there); display $DISPLAY"
 mono "$FASTCAT_ROOT/src/bin/Debug/net48/FastCat.exe"

@@ -16,6 +16,9 @@ namespace FastCat.Views.MainViews
     {
         private void MainForm_Load(object sender, EventArgs e)
         {
+            // Mono raises Load again whenever the window is recreated (ShowInTaskbar); .NET once.
+            if (_loaded) return;
+            _loaded = true;
             InitDashboard();
             InitDiagLog();
             InitAndroidDriverMenu();
@@ -54,6 +57,7 @@ namespace FastCat.Views.MainViews
         {
             Show();
             ShowInTaskbar = true;
+            uiHost.SendToBack();
             WindowState = FormWindowState.Normal;
             Activate();
         }

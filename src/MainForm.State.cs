@@ -97,6 +97,7 @@ namespace FastCat.Views.MainViews
         volatile bool iosHintShown;
         bool appleUsbmuxRecoveryAttempted;
         DateTime nextAppleDriverRepairUtc = DateTime.MinValue;
+        bool _loaded;
         bool _reallyExit;
         bool _trayHintShown;
         bool _startupUpdateGatePending;

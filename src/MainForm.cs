@@ -34,8 +34,8 @@ namespace FastCat.Views.MainViews
             if (!_reallyExit && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
-                Hide();
                 ShowInTaskbar = false;
+                Hide();
                 // The balloon is shown once and persisted, so later minimizes are silent.
                 // StWarmupMs is passed as the balloon timeout.
                 if (_trayIcon != null && !_trayHintShown)

@@ -8,6 +8,7 @@ fastcat_install() {
   command -v mono >/dev/null || need+=(mono-complete)
   [ -e /usr/lib/libgdiplus.so.0 ] || need+=(libgdiplus)
   command -v Xvfb >/dev/null || need+=(xvfb)
+  command -v trayer >/dev/null || need+=(trayer)
   command -v openssl >/dev/null || need+=(openssl)
   command -v cert-sync >/dev/null || need+=(ca-certificates-mono)
   fc-list 2>/dev/null | grep -qi 'cjk\|wqy' || need+=(fonts-wqy-microhei)
@@ -40,6 +41,7 @@ fastcat_display() {
 
 fastcat_stop() {
   [ -n "${FASTCAT_SERVERS_PID:-}" ] && kill "$FASTCAT_SERVERS_PID" 2>/dev/null
+  [ -n "${FASTCAT_TRAY_PID:-}" ] && kill "$FASTCAT_TRAY_PID" 2>/dev/null
   [ -n "${FASTCAT_XVFB_PID:-}" ] && kill "$FASTCAT_XVFB_PID" 2>/dev/null
   return 0
 }

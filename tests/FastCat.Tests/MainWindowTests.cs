@@ -57,6 +57,8 @@ namespace FastCat.Tests
                 var form = Harness.OpenMainForm();
                 try
                 {
+                    var trayBefore = Priv.Get<NotifyIcon>(form, "_trayIcon");
+                    var hostBefore = Priv.Get<Panel>(form, "uiHost");
                     form.Close();
                     Application.DoEvents();
                     Assert.False(form.IsDisposed, "disposed");
@@ -68,6 +70,10 @@ namespace FastCat.Tests
                     tray.ContextMenuStrip.Items[0].PerformClick();
                     Assert.True(form.Visible);
                     Assert.True(form.ShowInTaskbar);
+                    Application.DoEvents();
+                    // The load work is not redone when the window comes back.
+                    Assert.Same(trayBefore, Priv.Get<NotifyIcon>(form, "_trayIcon"));
+                    Assert.Same(hostBefore, Priv.Get<Panel>(form, "uiHost"));
 
                     tray.ContextMenuStrip.Items[1].PerformClick();
                     Application.DoEvents();
