@@ -99,7 +99,15 @@ namespace FastCat.Views.MainViews
 
         private static Dictionary<string, string> FetchUpdateManifest()
         {
-            return ParseUpdateManifest(FetchText(UpdateUrl));
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UpdateUrl);
+            request.Method = "GET";
+            request.Timeout = 5000;
+            request.ReadWriteTimeout = 5000;
+            request.UserAgent = "FastCat-Windows";
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                return ParseUpdateManifest(reader.ReadToEnd());
         }
 
         /// <summary>key=value 行；没有可解析的 version 时视为检查失败。</summary>

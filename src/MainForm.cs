@@ -165,28 +165,25 @@ namespace FastCat.Views.MainViews
 
         private static bool IsChinaPublicIp()
         {
-            // Any exception, timeout included, yields false, which hides the group item.
-            try { return IsChinaTrace(FetchText("https://fastcat-account.example/cdn-cgi/trace")); }
-            catch { return false; }
-        }
-
-        /// <summary>GET of a small text resource (region trace, update manifest).</summary>
-        private static string FetchText(string url)
-        {
-            // The |= adds TLS 1.2 to the process-wide setting without removing the protocols
-            // already enabled.
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = "GET";
-            // Timeout bounds GetResponse and ReadWriteTimeout bounds the body read.
-            request.Timeout = 5000;
-            request.ReadWriteTimeout = 5000;
-            request.UserAgent = "FastCat-Windows";
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            try
             {
-                return reader.ReadToEnd();
+                // The |= adds TLS 1.2 to the process-wide setting without removing the protocols
+                // already enabled.
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://fastcat-account.example/cdn-cgi/trace");
+                request.Method = "GET";
+                // Timeout bounds GetResponse and ReadWriteTimeout bounds the body read. Any
+                // exception, timeout included, yields false, which hides the group item.
+                request.Timeout = 5000;
+                request.ReadWriteTimeout = 5000;
+                request.UserAgent = "FastCat-Windows";
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    return IsChinaTrace(reader.ReadToEnd());
+                }
             }
+            catch { return false; }
         }
 
         /// <summary>
