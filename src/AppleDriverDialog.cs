@@ -149,6 +149,7 @@ namespace FastCat.Views.MainViews
                 TextAlign = ContentAlignment.MiddleCenter
             };
             icon.Controls.Add(iconText);
+            icon.SizeChanged += (s, e) => ApplyRoundedRegion(icon, 14);
             ApplyRoundedRegion(icon, 14);
 
             Label title = new Label
@@ -179,6 +180,8 @@ namespace FastCat.Views.MainViews
                 Location = new Point(28, installPrompt ? 145 : 165),
                 Size = new Size(492, installPrompt ? 104 : 72)
             };
+            // Rounding follows DPI scaling after construction, as the buttons' does.
+            infoCard.SizeChanged += (s, e) => ApplyRoundedRegion(infoCard, 14);
             ApplyRoundedRegion(infoCard, 14);
             Label infoTitle = new Label
             {

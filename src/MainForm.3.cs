@@ -184,6 +184,7 @@ public partial class MainForm : Form
                 {
                     var did = t.Groups[2].Value.Trim();
                     { var hm = System.Text.RegularExpressions.Regex.Match(did, "^[0-9A-Fa-f]+"); if (hm.Success) did = hm.Value; }
+                    if (did.Length > 8) did = did.Substring(0, 8);
                     var key = "ios_host:" + did; var nm = m.Groups[1].Value.Trim();
                     if (devices.TryGetValue(key, out var d2) && nm.Length > 0 && d2.name != nm) { d2.name = nm; RenderDevices(); }
                 }
@@ -231,10 +232,9 @@ public partial class MainForm : Form
         if (!m.Success) return;
         var dt = m.Groups[1].Value;
         var key2 = m.Groups[2].Value.Trim();
-        // iOS keys keep only the leading hex run of the id, so suffixes after it map to the same
-        // entry. The rate and name branches above trim the same way, while the appear branch cuts
-        // the id to 8 characters instead; keys only line up when both forms give the same text.
-        if (dt == "ios_host") { var hm = System.Text.RegularExpressions.Regex.Match(key2, "^[0-9A-Fa-f]+"); if (hm.Success) key2 = hm.Value; }
+        // iOS keys keep only the leading hex run of the id, cut to 8 characters, as the appear,
+        // rate and name branches above and the USB scan key them, so all reach the same entry.
+        if (dt == "ios_host") { var hm = System.Text.RegularExpressions.Regex.Match(key2, "^[0-9A-Fa-f]+"); if (hm.Success) key2 = hm.Value; if (key2.Length > 8) key2 = key2.Substring(0, 8); }
         var dkey = dt + ":" + key2;
 
         // 链路异常：撤回"已连接"

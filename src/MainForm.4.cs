@@ -201,16 +201,16 @@ namespace FastCat.Views.MainViews
                 {
                     // Each call runs "add rule" again. The name includes DiagPort, so netsh gets
                     // the same rule name for the same port.
-                    var p = Process.Start(new ProcessStartInfo
+                    using (var p = Process.Start(new ProcessStartInfo
                     {
                         FileName = "netsh",
                         Arguments = "advfirewall firewall add rule name=\"FastCat Diag " + DiagPort + "\" dir=in action=allow protocol=TCP localport=" + DiagPort,
                         CreateNoWindow = true, UseShellExecute = false,
                         RedirectStandardOutput = true, RedirectStandardError = true,
-                    });
-                    // The wait is capped at 5 s so a hung netsh cannot hold the pool thread
-                    // forever. The redirected output is never read.
-                    p.WaitForExit(5000);
+                    }))
+                        // The wait is capped at 5 s so a hung netsh cannot hold the pool thread
+                        // forever. The redirected output is never read.
+                        p.WaitForExit(5000);
                 }
                 catch { }
             });
@@ -304,7 +304,7 @@ namespace FastCat.Views.MainViews
             // The connection limit is raised so parallel test requests to one host are not queued
             // by the default per-host limit.
             try { ServicePointManager.DefaultConnectionLimit = 64; } catch { }
-            win.ShowDialog(this);
+            using (win) win.ShowDialog(this);
         }
 
         // 4 条并发流：1s 预热 + 8s 测量，速率 = 测量段字节 ÷ 测量段墙钟

@@ -330,6 +330,8 @@ namespace FastCat.Views.MainViews
                     // _diagRunning == false 时是 StopDiagServer 主动关掉导致的，安静退出
                     if (_diagRunning)
                     {
+                        // The failed listener releases the port before the retry binds it again.
+                        try { _diagListener.Stop(); } catch { }
                         LogIOS("diag: 监听异常，3 秒后重试: " + ex.Message, true);
                         try { Thread.Sleep(3000); } catch { }
                     }
@@ -391,9 +393,10 @@ namespace FastCat.Views.MainViews
                     LogIOS("diag: 收到上传 <" + platform + "/" + device + "> from " + remoteIp +
                         " -> " + (savedPath == null ? "(写入失败)" : Path.GetFileName(savedPath)), true);
 
-                    string respText = "OK";
+                    // A lost upload is not answered OK, so the phone does not take it as stored.
+                    string respText = savedPath == null ? "ERROR" : "OK";
                     byte[] respBytes = Encoding.UTF8.GetBytes(
-                        "HTTP/1.1 200 OK\r\n" +
+                        (savedPath == null ? "HTTP/1.1 500 Internal Server Error\r\n" : "HTTP/1.1 200 OK\r\n") +
                         "Content-Type: text/plain; charset=utf-8\r\n" +
                         "Content-Length: " + Encoding.UTF8.GetByteCount(respText).ToString() + "\r\n" +
                         "Connection: close\r\n\r\n" + respText);

@@ -65,14 +65,14 @@ namespace FastCat.Views.MainViews
             // A diagnostics server failure must not stop the child-process cleanup below.
             try { StopDiagServer(); } catch { }
 
-            // One try covers all three steps, so an exception in any of them skips the steps after
-            // it, and it is swallowed.
+            // A process that has already exited or cannot be killed does not skip the steps after
+            // it; each such failure is swallowed.
             try
             {
                 StopIOSBridge();
                 if (CmdProcess != null)
                 {
-                    CmdProcess.Kill();
+                    try { CmdProcess.Kill(); } catch { }
                 }
 
 
@@ -84,7 +84,7 @@ namespace FastCat.Views.MainViews
                 {
                     if ("adb" == processs[i].ProcessName)
                     {
-                        processs[i].Kill();
+                        try { processs[i].Kill(); } catch { }
                     }
 
 
@@ -788,10 +788,9 @@ namespace FastCat.Views.MainViews
                     {
                         if (AppleDriverDialog.ShowInstallPrompt(this, darkTheme) == DialogResult.Yes)
                         {
-                            // This runs inside the BeginInvoke delegate, so InstallAmdsSilent
-                            // executes on the UI thread. The window stops responding while msiexec
-                            // runs and during the five seconds of sleeps after it.
-                            InstallAmdsSilent(msi);
+                            // InstallAmdsSilent waits for msiexec and sleeps, so it runs on a pool
+                            // thread and the window keeps responding; its prompts are marshalled.
+                            ThreadPool.QueueUserWorkItem(delegate { InstallAmdsSilent(msi); });
                         }
                     }
                     else
@@ -844,6 +843,19 @@ namespace FastCat.Views.MainViews
             {
                 LogIOS("InstallAmdsSilent: exit=3010 reboot required", true);
                 PromptRebootForAmds();
+                return;
+            }
+
+            // Any other non-zero exit is a failed or rolled-back install.
+            if (exit != 0)
+            {
+                LogIOS("InstallAmdsSilent: msiexec failed exit=" + exit, true);
+                try {
+                    this.BeginInvoke((Action)delegate {
+                        MessageBox.Show("安装 Apple 设备驱动失败:\nmsiexec 退出码 " + exit, "安装失败",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    });
+                } catch {}
                 return;
             }
 

@@ -88,6 +88,21 @@ namespace FastCat.Tests
         }
 
         [Fact]
+        public void Job4_IosLinesWithALongIdReachOneCard()
+        {
+            Harness.WithMainForm(form =>
+            {
+                const string id = "00008030001A2B3C4D5E6F70";
+                Priv.Call(form, "ParseBridge", "ios-host", "[ios_host] device 1 (" + id + ") attached");
+                Priv.Call(form, "ParseBridge", "ios-host", "[ios_host] [" + id + "] device name = Tom iPhone");
+                Priv.Call(form, "ParseBridge", "ios-host", "[ios_host] [" + id + "] connected to relay");
+                Assert.Single(Priv.Get<IDictionary>(form, "devices"));
+                Assert.Equal("Tom iPhone", Priv.Get<string>(Device(form, "ios_host:00008030"), "name"));
+                Assert.Equal(3, Rank(form, "ios_host:00008030"));
+            });
+        }
+
+        [Fact]
         public void Job13_AndroidDriverItemStopsAndRestartsUsbButNeverPastTheGate()
         {
             Harness.WithMainForm(form =>

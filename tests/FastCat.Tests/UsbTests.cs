@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -64,11 +65,18 @@ namespace FastCat.Tests
                 {
                     Form dialog = null;
                     bool rounded = false;
+                    RectangleF cardRegion = RectangleF.Empty;
+                    Size cardSize = Size.Empty;
                     using (new ModalAnswerer(DialogResult.OK, f =>
                     {
                         if (!(f is AppleDriverDialog)) return false;
                         dialog = f;
                         rounded = f.Region != null;
+                        // As DPI auto-scaling does on a display above 100 percent.
+                        f.Scale(new SizeF(1.5f, 1.5f));
+                        var card = f.Controls[0].Controls.OfType<Panel>().First(p => p.Controls.Count == 2);
+                        cardSize = card.Size;
+                        using (var g = card.CreateGraphics()) cardRegion = card.Region.GetBounds(g);
                         return false;
                     }))
                     {
@@ -78,9 +86,55 @@ namespace FastCat.Tests
                     }
                     Assert.Equal("缺少 Apple 设备驱动", dialog.Text);
                     Assert.True(rounded);
+                    Assert.True(cardRegion.Width >= cardSize.Width && cardRegion.Height >= cardSize.Height, "the info card's region follows its scaled size " + cardSize + ": " + cardRegion);
                 });
             }
             finally { Registry.LocalMachine.DeleteSubKeyTree(Harness.AppleUsbKey, false); }
+        }
+
+        [Fact]
+        public void Job14_DriverInstallRunsOffTheUiThreadAndAFailedMsiexecIsReported()
+        {
+            // msiexec stands in as a script that exits with the failure code 1603 after 2 s.
+            string bin = Harness.TempDir();
+            string msiexec = Path.Combine(bin, "msiexec.exe");
+            File.WriteAllText(msiexec, "#!/bin/sh\ntouch '" + bin + "/started'\nsleep 2\ntouch '" + bin + "/done'\nexit 1603\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + msiexec).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            string drivers = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers");
+            Directory.CreateDirectory(drivers);
+            File.WriteAllText(Path.Combine(drivers, "AppleMobileDeviceSupport64.msi"), "");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Registry.LocalMachine.CreateSubKey(Harness.AppleUsbKey).Dispose();
+            try
+            {
+                Ui.Run(() =>
+                {
+                    using (var boxes = new ModalAnswerer(DialogResult.OK, f =>
+                    {
+                        if (!(f is AppleDriverDialog)) return false;
+                        f.DialogResult = DialogResult.Yes;
+                        return true;
+                    }))
+                    {
+                        var form = Harness.OpenMainForm();
+                        try
+                        {
+                            Ui.PumpUntil(() => File.Exists(Path.Combine(bin, "started")), 15000, "msiexec to start");
+                            Assert.False(File.Exists(Path.Combine(bin, "done")), "the window answered only after msiexec ended");
+                            Ui.PumpUntil(() => boxes.Seen.Any(b => b.StartsWith("安装失败|")), 10000, "the failure message");
+                            Assert.DoesNotContain(boxes.Seen, b => b.StartsWith("驱动已安装|"));
+                        }
+                        finally { Harness.Close(form); }
+                    }
+                });
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Harness.AppleUsbKey, false);
+                Directory.Delete(drivers, true);
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]
