@@ -280,11 +280,11 @@ namespace FastCat.Views.MainViews
             }
         }
 
-        private HotspotClientPreviewForm.ConnectionHeroPanel heroPanel;
-        private HotspotClientPreviewForm.ConnectionPathPanel pathPanel;
-        private HotspotClientPreviewForm.ConnectionStatusPanel statusPanel;
-        private HotspotClientPreviewForm.RoundedActionButton connectButton;
-        private HotspotClientPreviewForm.SafetyPanel safetyPanel;
+        private ConnectionHeroPanel heroPanel;
+        private ConnectionPathPanel pathPanel;
+        private ConnectionStatusPanel statusPanel;
+        private RoundedActionButton connectButton;
+        private SafetyPanel safetyPanel;
         private Point dragOrigin;
         private bool dragging;
         private readonly bool previewOnly;
@@ -433,14 +433,14 @@ namespace FastCat.Views.MainViews
             Controls.Add(title);
             Controls.Add(subtitle);
 
-            ChromeButton minimise = new HotspotClientPreviewForm.ChromeButton(HotspotClientPreviewForm.ChromeButtonKind.Minimise) { Location = new Point(330, 10) };
+            ChromeButton minimise = new ChromeButton(ChromeButtonKind.Minimise) { Location = new Point(330, 10) };
             minimise.Click += (sender, args) => WindowState = FormWindowState.Minimized;
 
-            ChromeButton maximise = new HotspotClientPreviewForm.ChromeButton(HotspotClientPreviewForm.ChromeButtonKind.Maximise) { Location = new Point(370, 10) };
+            ChromeButton maximise = new ChromeButton(ChromeButtonKind.Maximise) { Location = new Point(370, 10) };
             ToolTip maximiseTip = new ToolTip();
             maximiseTip.SetToolTip(maximise, "界面使用固定尺寸");
 
-            ChromeButton close = new HotspotClientPreviewForm.ChromeButton(HotspotClientPreviewForm.ChromeButtonKind.Close) { Location = new Point(410, 10) };
+            ChromeButton close = new ChromeButton(ChromeButtonKind.Close) { Location = new Point(410, 10) };
             close.Click += (sender, args) => Close();
 
             Controls.Add(minimise);
@@ -457,7 +457,7 @@ namespace FastCat.Views.MainViews
 
         private void BuildContent()
         {
-            ModeSelector modeSelector = new HotspotClientPreviewForm.ModeSelector();
+            ModeSelector modeSelector = new ModeSelector();
             modeSelector.Location = new Point(18, 74);
             modeSelector.Size = new Size(408, 44);
             modeSelector.PrimaryModeRequested += (sender, args) =>
@@ -475,25 +475,25 @@ namespace FastCat.Views.MainViews
                 }
             };
 
-            heroPanel = new HotspotClientPreviewForm.ConnectionHeroPanel();
+            heroPanel = new ConnectionHeroPanel();
             heroPanel.Location = new Point(18, 131);
             heroPanel.Size = new Size(408, 118);
 
-            pathPanel = new HotspotClientPreviewForm.ConnectionPathPanel();
+            pathPanel = new ConnectionPathPanel();
             pathPanel.Location = new Point(18, 260);
             pathPanel.Size = new Size(408, 135);
 
-            statusPanel = new HotspotClientPreviewForm.ConnectionStatusPanel();
+            statusPanel = new ConnectionStatusPanel();
             statusPanel.Location = new Point(18, 404);
             statusPanel.Size = new Size(408, 158);
 
-            connectButton = new HotspotClientPreviewForm.RoundedActionButton();
+            connectButton = new RoundedActionButton();
             connectButton.Location = new Point(18, 573);
             connectButton.Size = new Size(408, 50);
             connectButton.Text = "连接";
             connectButton.Click += ConnectButtonClick;
 
-            safetyPanel = new HotspotClientPreviewForm.SafetyPanel();
+            safetyPanel = new SafetyPanel();
             safetyPanel.Location = new Point(18, 634);
             safetyPanel.Size = new Size(408, 62);
 
@@ -622,8 +622,7 @@ namespace FastCat.Views.MainViews
             if (connectButton != null)
                 connectButton.Enabled = false;
             string error;
-            FastCatCore.SecondarySnapshot previous = FastCatCore.GetSecondarySnapshot();
-            lastSnapshot = previous;
+            lastSnapshot = FastCatCore.GetSecondarySnapshot();
             bool stopped = FastCatCore.StopSecondary(out error);
             if (!stopped)
             {
@@ -892,12 +891,12 @@ namespace FastCat.Views.MainViews
             safetyPanel.SetState(safetyTitle, safetyDetail, safetyState);
         }
 
-        private sealed class ConnectionHeroPanel : HotspotClientPreviewForm.PreviewSurface
+        private sealed class ConnectionHeroPanel : PreviewSurface
         {
             private string title = "准备连接";
             private string subtitle = "等待检测热点网络";
             private string detail = "手机热点 (未检测到)";
-            private Color accent = HotspotClientPreviewForm.Orange;
+            private Color accent = Orange;
 
             public ConnectionHeroPanel() { }
 
@@ -929,7 +928,7 @@ namespace FastCat.Views.MainViews
             }
         }
 
-        private sealed class ConnectionPathPanel : HotspotClientPreviewForm.PreviewSurface
+        private sealed class ConnectionPathPanel : PreviewSurface
         {
             private readonly int[] nodeStates = new int[4]; // 0 idle, 1 connecting, 2 connected
 
@@ -962,12 +961,12 @@ namespace FastCat.Views.MainViews
                 for (int i = 0; i < centers.Length; i++)
                 {
                     // A state of 2 or more is drawn green, 1 orange, and anything else muted.
-                    Color color = nodeStates[i] >= 2 ? HotspotClientPreviewForm.Green : nodeStates[i] == 1 ? HotspotClientPreviewForm.Orange : HotspotClientPreviewForm.TextMuted;
+                    Color color = nodeStates[i] >= 2 ? Green : nodeStates[i] == 1 ? Orange : TextMuted;
                     DrawNode(g, centers[i], 70f, color, i, nodeStates[i]);
                     HotspotUiDrawing.DrawText(g, labels[i], new Rectangle((int)centers[i] - 38, 104, 76, 20), 9f, Color.FromArgb(188, 190, 198), false, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
-                if (nodeStates[1] >= 2) HotspotUiDrawing.DrawCheck(g, new PointF(174f, 110f), HotspotClientPreviewForm.Green);
-                if (nodeStates[2] >= 2) HotspotUiDrawing.DrawCheck(g, new PointF(274f, 110f), HotspotClientPreviewForm.Green);
+                if (nodeStates[1] >= 2) HotspotUiDrawing.DrawCheck(g, new PointF(174f, 110f), Green);
+                if (nodeStates[2] >= 2) HotspotUiDrawing.DrawCheck(g, new PointF(274f, 110f), Green);
             }
 
             private static void DrawNode(Graphics g, float cx, float cy, Color color, int kind, int state)
@@ -993,7 +992,7 @@ namespace FastCat.Views.MainViews
             }
         }
 
-        private sealed class ConnectionStatusPanel : HotspotClientPreviewForm.PreviewSurface
+        private sealed class ConnectionStatusPanel : PreviewSurface
         {
             private string wifiValue = "手机热点 (未检测到)";
             private string wifiStatus = "未连接";
@@ -1039,9 +1038,9 @@ namespace FastCat.Views.MainViews
                 RectangleF iconBounds = new RectangleF(16f, y + 15, 22f, 22f);
                 switch (icon)
                 {
-                    case StatusIcon.Wifi: HotspotUiDrawing.DrawWifi(g, iconBounds, HotspotClientPreviewForm.TextSecondary, 1.8f); break;
-                    case StatusIcon.Phone: HotspotUiDrawing.DrawPhone(g, iconBounds, HotspotClientPreviewForm.TextSecondary, false); break;
-                    default: HotspotUiDrawing.DrawMonitor(g, iconBounds, HotspotClientPreviewForm.TextSecondary); break;
+                    case StatusIcon.Wifi: HotspotUiDrawing.DrawWifi(g, iconBounds, TextSecondary, 1.8f); break;
+                    case StatusIcon.Phone: HotspotUiDrawing.DrawPhone(g, iconBounds, TextSecondary, false); break;
+                    default: HotspotUiDrawing.DrawMonitor(g, iconBounds, TextSecondary); break;
                 }
                 HotspotUiDrawing.DrawText(g, title, new Rectangle(55, y + 6, 198, 22), 9.5f, Color.FromArgb(182, 185, 192), true, TextFormatFlags.VerticalCenter);
                 HotspotUiDrawing.DrawText(g, value, new Rectangle(55, y + 27, 218, 19), 9f, Color.FromArgb(173, 176, 182), false, TextFormatFlags.VerticalCenter);
@@ -1053,14 +1052,14 @@ namespace FastCat.Views.MainViews
                     level == 1 ? Color.FromArgb(75, 57, 35) : Color.FromArgb(51, 54, 60)))
                     g.FillPath(pillFill, pill);
                 HotspotUiDrawing.DrawText(g, status, Rectangle.Round(pillBounds), 9f,
-                    level >= 3 ? HotspotClientPreviewForm.Red :
+                    level >= 3 ? Red :
                     level == 2 ? Color.FromArgb(114, 226, 119) :
-                    level == 1 ? HotspotClientPreviewForm.Orange : HotspotClientPreviewForm.TextMuted, true, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                HotspotUiDrawing.DrawChevron(g, new PointF(386f, y + 26), HotspotClientPreviewForm.TextSecondary);
+                    level == 1 ? Orange : TextMuted, true, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                HotspotUiDrawing.DrawChevron(g, new PointF(386f, y + 26), TextSecondary);
             }
         }
 
-        private sealed class RoundedActionButton : HotspotClientPreviewForm.PreviewSurface
+        private sealed class RoundedActionButton : PreviewSurface
         {
             private bool hot;
             private bool pressed;
@@ -1098,7 +1097,7 @@ namespace FastCat.Views.MainViews
             }
         }
 
-        private sealed class SafetyPanel : HotspotClientPreviewForm.PreviewSurface
+        private sealed class SafetyPanel : PreviewSurface
         {
             private string title = "默认路由保护待启用";
             private string detail = "连接后将启用 FastCat 默认路由保护";
@@ -1119,11 +1118,11 @@ namespace FastCat.Views.MainViews
                 base.OnPaint(e);
                 Graphics g = e.Graphics;
                 PaintCard(g, 6f);
-                Color shieldColor = level >= 3 ? HotspotClientPreviewForm.Red : level == 2 ? HotspotClientPreviewForm.Green : level == 1 ? HotspotClientPreviewForm.Orange : HotspotClientPreviewForm.TextMuted;
+                Color shieldColor = level >= 3 ? Red : level == 2 ? Green : level == 1 ? Orange : TextMuted;
                 HotspotUiDrawing.DrawShield(g, new RectangleF(16f, 16f, 24f, 29f), shieldColor);
                 HotspotUiDrawing.DrawText(g, title, new Rectangle(55, 8, 300, 23), 9.5f, Color.FromArgb(230, 232, 235), true, TextFormatFlags.VerticalCenter);
                 HotspotUiDrawing.DrawText(g, detail, new Rectangle(55, 31, 315, 20), 9f, Color.FromArgb(159, 162, 166), false, TextFormatFlags.VerticalCenter);
-                HotspotUiDrawing.DrawChevron(g, new PointF(386f, 31f), HotspotClientPreviewForm.TextSecondary);
+                HotspotUiDrawing.DrawChevron(g, new PointF(386f, 31f), TextSecondary);
             }
         }
 
@@ -1151,7 +1150,7 @@ namespace FastCat.Views.MainViews
                 if (hot)
                     using (SolidBrush fill = new SolidBrush(kind == ChromeButtonKind.Close ? Color.FromArgb(176, 54, 64) : Color.FromArgb(46, 51, 60)))
                         g.FillRectangle(fill, ClientRectangle);
-                using (Pen pen = new Pen(HotspotClientPreviewForm.TextPrimary, 1.25f))
+                using (Pen pen = new Pen(TextPrimary, 1.25f))
                 {
                     if (kind == ChromeButtonKind.Minimise) g.DrawLine(pen, 9, 16, 19, 16);
                     else if (kind == ChromeButtonKind.Maximise) g.DrawRectangle(pen, 9, 9, 10, 10);
@@ -1197,8 +1196,7 @@ namespace FastCat.Views.MainViews
             display = null;
             try
             {
-                NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
-                foreach (NetworkInterface networkInterface in interfaces)
+                foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Wireless80211 ||
                         networkInterface.OperationalStatus != OperationalStatus.Up)
@@ -1263,7 +1261,7 @@ namespace FastCat.Views.MainViews
 
         private static Control MakeLabel(string text, int x, int y, int width, int height, float size, Color color, bool bold)
         {
-            return new HotspotClientPreviewForm.HeaderLabel(size, color, bold)
+            return new HeaderLabel(size, color, bold)
             {
                 BackColor = Color.Transparent, Location = new Point(x, y),
                 Size = new Size(width, height), Text = text
