@@ -1,8 +1,3 @@
-#pragma warning disable CS0028
-#pragma warning disable CS8600
-#pragma warning disable CS8602
-#pragma warning disable CS8603
-#pragma warning disable CS8625
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -57,16 +52,16 @@ namespace FastCat.Views.MainViews
             // 用 pnputil 触发设备树重扫。
             try
             {
-                using (var psi = new Process())
+                using (var process = new Process())
                 {
-                    psi.StartInfo.FileName = "pnputil.exe";
-                    psi.StartInfo.Arguments = "/scan-devices";
-                    psi.StartInfo.UseShellExecute = true;
-                    psi.StartInfo.Verb = "runas";
-                    psi.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    psi.Start();
-                    psi.WaitForExit();
-                    LogIOS("TryPnpRescan: pnputil /scan-devices exit=" + psi.ExitCode, persist: true);
+                    process.StartInfo.FileName = "pnputil.exe";
+                    process.StartInfo.Arguments = "/scan-devices";
+                    process.StartInfo.UseShellExecute = true;
+                    process.StartInfo.Verb = "runas";
+                    process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    process.Start();
+                    process.WaitForExit();
+                    LogIOS("TryPnpRescan: pnputil /scan-devices exit=" + process.ExitCode, persist: true);
                 }
             }
             catch (Exception e)
@@ -147,21 +142,20 @@ namespace FastCat.Views.MainViews
             p.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             p.EnableRaisingEvents = true;
 
-            var capturedTag = tag;
             p.OutputDataReceived += (s, e) =>
             {
                 if (e.Data != null)
                 {
-                    LogIOS("[" + capturedTag + "] " + e.Data, persist: true);
-                    OnChildLine(capturedTag, e.Data);
+                    LogIOS("[" + tag + "] " + e.Data, persist: true);
+                    OnChildLine(tag, e.Data);
                 }
             };
             p.ErrorDataReceived += (s, e) =>
             {
                 if (e.Data != null)
                 {
-                    LogIOS("[" + capturedTag + "][err] " + e.Data, persist: true);
-                    OnChildLine(capturedTag, e.Data);
+                    LogIOS("[" + tag + "][err] " + e.Data, persist: true);
+                    OnChildLine(tag, e.Data);
                 }
             };
             p.Exited += (s, e) =>
@@ -169,7 +163,7 @@ namespace FastCat.Views.MainViews
                 int code = -1;
                 // Reading ExitCode can throw in the Exited callback, so -1 is logged instead.
                 try { code = p.ExitCode; } catch { }
-                LogIOS("[" + capturedTag + "] exited code=" + code, persist: true);
+                LogIOS("[" + tag + "] exited code=" + code, persist: true);
             };
 
             // The asynchronous reads must begin after Start; without them the redirected pipes can
@@ -197,7 +191,7 @@ namespace FastCat.Views.MainViews
 
         public void InitDashboard()
         {
-            usbSpeedToolTip = new System.Windows.Forms.ToolTip(components)
+            usbSpeedToolTip = new ToolTip(components)
             {
                 AutoPopDelay = 12000,
                 InitialDelay = 250,
@@ -216,13 +210,12 @@ namespace FastCat.Views.MainViews
             MinimumSize = new Size(420, 460);
 
             // root — 最外层,BgColor 铺底 + 边距。
-            var uiHost = new Panel
+            uiHost = new Panel
             {
                 Dock = DockStyle.Fill,
                 BackColor = CBg,
                 Padding = new Padding(22, 38, 22, 20)
             };
-            this.uiHost = uiHost;
 
             var rootLayout = new TableLayoutPanel
             {
@@ -386,7 +379,7 @@ namespace FastCat.Views.MainViews
                     SetPill("未运行", CGray);
             };
             lineTimer.Start();
-            var durTimer = new System.Windows.Forms.Timer { Interval = StWarmupMs };
+            var durTimer = new System.Windows.Forms.Timer { Interval = 1000 };
             durTimer.Tick += (s, e) =>
             {
                 RefreshDurations();
@@ -398,11 +391,11 @@ namespace FastCat.Views.MainViews
             var usbTimer = new System.Windows.Forms.Timer { Interval = 3000 };
             // The scan runs on the thread pool so SetupAPI calls do not block the UI; PollUsb's
             // in-progress flag stops ticks from piling up.
-            usbTimer.Tick += (s, e) => System.Threading.ThreadPool.QueueUserWorkItem(_ => PollUsb());
+            usbTimer.Tick += (s, e) => ThreadPool.QueueUserWorkItem(_ => PollUsb());
             usbTimer.Start();
 
             // 初始化一次 USB 探测
-            System.Threading.ThreadPool.QueueUserWorkItem(_ => PollUsb());
+            ThreadPool.QueueUserWorkItem(_ => PollUsb());
         }
 
         private void PollUsb()
