@@ -172,7 +172,7 @@ public partial class MainForm : Form
         if (tag == "ios-host")
         {
             m = RxRate.Match(line);
-            if (m.Success) { var t = RxDev.Match(line); if (t.Success) { var did = t.Groups[2].Value.Trim(); { var hm = System.Text.RegularExpressions.Regex.Match(did, "^[0-9A-Fa-f]+"); if (hm.Success) did = hm.Value; } if (did.Length > 8) did = did.Substring(0,8); var k = "ios_host:" + did; if (devices.TryGetValue(k, out var dd)) { dd.downRate = long.Parse(m.Groups[1].Value); dd.upRate = long.Parse(m.Groups[2].Value); RefreshDurations(); } } return; }
+            if (m.Success) { var t = RxDev.Match(line); if (t.Success) { var did = t.Groups[2].Value.Trim(); { var hm = Regex.Match(did, "^[0-9A-Fa-f]+"); if (hm.Success) did = hm.Value; } if (did.Length > 8) did = did.Substring(0,8); var k = "ios_host:" + did; if (devices.TryGetValue(k, out var dd)) { dd.downRate = long.Parse(m.Groups[1].Value); dd.upRate = long.Parse(m.Groups[2].Value); RefreshDurations(); } } return; }
         }
         if (tag == "ios-host")
         {
@@ -183,10 +183,10 @@ public partial class MainForm : Form
                 if (t.Success)
                 {
                     var did = t.Groups[2].Value.Trim();
-                    { var hm = System.Text.RegularExpressions.Regex.Match(did, "^[0-9A-Fa-f]+"); if (hm.Success) did = hm.Value; }
+                    { var hm = Regex.Match(did, "^[0-9A-Fa-f]+"); if (hm.Success) did = hm.Value; }
                     if (did.Length > 8) did = did.Substring(0, 8);
                     var key = "ios_host:" + did; var nm = m.Groups[1].Value.Trim();
-                    if (devices.TryGetValue(key, out var d2) && nm.Length > 0 && d2.name != nm) { d2.name = nm; RenderDevices(); }
+                    if (devices.TryGetValue(key, out var dev) && nm.Length > 0 && dev.name != nm) { dev.name = nm; RenderDevices(); }
                 }
                 return;
             }
@@ -203,17 +203,17 @@ public partial class MainForm : Form
                 var key = "rndis_host:" + t.Groups[2].Value.Trim();
                 if (devices.TryGetValue(key, out var dd))
                 {
-                    var x = nm.Groups[1].Value.Trim();
-                    if (x.Length > 0 && dd.name != x) { dd.name = x; RenderDevices(); }
+                    var model = nm.Groups[1].Value.Trim();
+                    if (model.Length > 0 && dd.name != model) { dd.name = model; RenderDevices(); }
                 }
                 return;
             }
 
-            var m2 = RxRate.Match(line);
-            if (t.Success && m2.Success)
+            var rate = RxRate.Match(line);
+            if (t.Success && rate.Success)
             {
                 var key = "rndis_host:" + t.Groups[2].Value.Trim();
-                if (devices.TryGetValue(key, out var dd)) { dd.downRate = long.Parse(m2.Groups[1].Value); dd.upRate = long.Parse(m2.Groups[2].Value); RefreshDurations(); }
+                if (devices.TryGetValue(key, out var dd)) { dd.downRate = long.Parse(rate.Groups[1].Value); dd.upRate = long.Parse(rate.Groups[2].Value); RefreshDurations(); }
                 return;
             }
         }
@@ -230,35 +230,35 @@ public partial class MainForm : Form
         // above is treated as a status line for that device.
         m = RxDev.Match(line);
         if (!m.Success) return;
-        var dt = m.Groups[1].Value;
-        var key2 = m.Groups[2].Value.Trim();
+        var deviceType = m.Groups[1].Value;
+        var deviceId = m.Groups[2].Value.Trim();
         // iOS keys keep only the leading hex run of the id, cut to 8 characters, as the appear,
         // rate and name branches above and the USB scan key them, so all reach the same entry.
-        if (dt == "ios_host") { var hm = System.Text.RegularExpressions.Regex.Match(key2, "^[0-9A-Fa-f]+"); if (hm.Success) key2 = hm.Value; if (key2.Length > 8) key2 = key2.Substring(0, 8); }
-        var dkey = dt + ":" + key2;
+        if (deviceType == "ios_host") { var hm = Regex.Match(deviceId, "^[0-9A-Fa-f]+"); if (hm.Success) deviceId = hm.Value; if (deviceId.Length > 8) deviceId = deviceId.Substring(0, 8); }
+        var deviceKey = deviceType + ":" + deviceId;
 
         // 链路异常：撤回"已连接"
         if (line.Contains("session error") || line.Contains("refused") || line.Contains("timed out")
             || line.Contains("link unavailable") || line.Contains("session ended"))
         {
-            if (devices.TryGetValue(dkey, out var dd)) { dd.rank = 1; dd.hint = "请在手机打开有线网络"; dd.connectedAt = null; RenderDevices(); }
+            if (devices.TryGetValue(deviceKey, out var dd)) { dd.rank = 1; dd.hint = "请在手机打开有线网络"; dd.connectedAt = null; RenderDevices(); }
             return;
         }
 
-        bool ios = dt == "ios_host";
+        bool ios = deviceType == "ios_host";
         string name;
         // 保留已有的非十六进制名称
-        if (ios && devices.TryGetValue(dkey, out var prev) && prev.name != null
-            && !System.Text.RegularExpressions.Regex.IsMatch(prev.name, @"^[0-9A-Fa-f]+$")) { name = prev.name; }
-        else { name = key2; }
+        if (ios && devices.TryGetValue(deviceKey, out var prev) && prev.name != null
+            && !Regex.IsMatch(prev.name, @"^[0-9A-Fa-f]+$")) { name = prev.name; }
+        else { name = deviceId; }
         // For Android the phone IP in the line wins; otherwise the previous name is kept, and
         // "Android" is used only for a new entry.
-        if (!ios) { var ipm = RxPhoneIp.Match(line); if (ipm.Success) name = ipm.Groups[1].Value; else if (devices.TryGetValue(dkey, out var prev2) && prev2.name != null) name = prev2.name; else name = "Android"; }
+        if (!ios) { var ipm = RxPhoneIp.Match(line); if (ipm.Success) name = ipm.Groups[1].Value; else if (devices.TryGetValue(deviceKey, out var existing) && existing.name != null) name = existing.name; else name = "Android"; }
 
         // Rank order: 3 means relayed and connected, 2 means connected but not yet relayed, -1
         // means the line says nothing about progress, and nothing is written.
         int rank = line.Contains("connected to relay") ? 3 : (line.Contains("connected to phone") || line.Contains("connected to device") || line.Contains("link ready")) ? 2 : -1;
-        if (rank >= 0) Upsert(dkey, ios ? "iOS" : "USB", name, rank);
+        if (rank >= 0) Upsert(deviceKey, ios ? "iOS" : "USB", name, rank);
     }
 
     private void Upsert(string key, string transport, string name, int rank, string hint = null)
@@ -268,8 +268,8 @@ public partial class MainForm : Form
         d.transport = transport;
         // An IP-looking name is sticky: a non-IP name may replace it only when the incoming name
         // is itself an IP. A model name therefore never hides an IP name once one is known.
-        bool incomingIsIp = System.Text.RegularExpressions.Regex.IsMatch(name, @"\d+\.\d+\.\d+\.\d+");
-        bool curIsIp = d.name != null && System.Text.RegularExpressions.Regex.IsMatch(d.name, @"\d+\.\d+\.\d+\.\d+");
+        bool incomingIsIp = Regex.IsMatch(name, @"\d+\.\d+\.\d+\.\d+");
+        bool curIsIp = d.name != null && Regex.IsMatch(d.name, @"\d+\.\d+\.\d+\.\d+");
         if (d.name == null || incomingIsIp || !curIsIp) d.name = name;
         // The start time is set only on the first move into rank 3, so repeated "connected to
         // relay" lines do not reset the timer.
@@ -381,18 +381,17 @@ public partial class MainForm : Form
         bool isWifi = d.transport == "WiFi";
         string connectionLabel = ConnectionBadgeLabel(d);
         Label connectionBadge = null;
-        int subText = 63;
+        int subTextX = 63;
         if (!string.IsNullOrEmpty(connectionLabel))
         {
             string connectionTip = ConnectionBadgeTip(d);
             var badgeFont = new Font(UiFontName, 7.5f, FontStyle.Bold);
-            string badgeText = connectionLabel;
             // 10 px of padding is added to the measured text width. For example, text measuring 40
             // px gives a 50 px badge.
-            int badgeWidth = TextRenderer.MeasureText(badgeText, badgeFont).Width + 10;
+            int badgeWidth = TextRenderer.MeasureText(connectionLabel, badgeFont).Width + 10;
             connectionBadge = new Label
             {
-                Text = badgeText,
+                Text = connectionLabel,
                 ForeColor = isWifi
                     ? (darkTheme ? Color.FromArgb(147, 197, 253) : Color.FromArgb(29, 78, 216))
                     : (darkTheme ? Color.FromArgb(134, 239, 172) : Color.FromArgb(24, 128, 70)),
@@ -410,11 +409,10 @@ public partial class MainForm : Form
             usbSpeedToolTip.SetToolTip(connectionBadge, connectionTip);
             connectionBadge.Click += (s, e) => MessageBox.Show(this, connectionTip, connectionLabel + " 连接信息", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // The speed text starts 7 px after the badge, or at x 63 when there is no badge.
-            subText = connectionBadge.Right + 7;
+            subTextX = connectionBadge.Right + 7;
         }
-        string subText0 = showSub ? DevSubText(d) : "";
-        var sub = new Label { Text = subText0, ForeColor = CGray, Font = new Font(UiFontName, 8.5f), AutoSize = true,
-            Location = new Point(subText, 34), Visible = showSub };
+        var sub = new Label { Text = showSub ? DevSubText(d) : "", ForeColor = CGray, Font = new Font(UiFontName, 8.5f), AutoSize = true,
+            Location = new Point(subTextX, 34), Visible = showSub };
 
         var dot = new Label { Text = "●", ForeColor = statusColor, Font = new Font(UiFontName, 9f), AutoSize = true,
             Anchor = AnchorStyles.Top | AnchorStyles.Right };
