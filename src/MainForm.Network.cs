@@ -155,8 +155,8 @@ namespace FastCat.Views.MainViews
         {
             try
             {
-                var addrs = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName())
-                    .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                var addrs = Dns.GetHostAddresses(Dns.GetHostName())
+                    .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                     .Select(a => a.ToString());
                 return string.Join(", ", addrs);
             }

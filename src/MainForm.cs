@@ -37,12 +37,11 @@ namespace FastCat.Views.MainViews
                 ShowInTaskbar = false;
                 Hide();
                 // The balloon is shown once and persisted, so later minimizes are silent.
-                // StWarmupMs is passed as the balloon timeout.
                 if (_trayIcon != null && !_trayHintShown)
                 {
                     _trayHintShown = true;
                     RememberTrayHintShown();
-                    _trayIcon.ShowBalloonTip(StWarmupMs, "有线快猫", "已最小化到托盘,双击图标可恢复。", ToolTipIcon.Info);
+                    _trayIcon.ShowBalloonTip(1000, "有线快猫", "已最小化到托盘,双击图标可恢复。", ToolTipIcon.Info);
                 }
                 return;
             }
@@ -79,18 +78,18 @@ namespace FastCat.Views.MainViews
 
                 // This kills every process on the machine named exactly "adb" (case-sensitive
                 // compare), not only children of this program.
-                Process[] processs = Process.GetProcesses();
-                for (int i = 0; i < processs.Length; i++)
+                Process[] processes = Process.GetProcesses();
+                for (int i = 0; i < processes.Length; i++)
                 {
-                    if ("adb" == processs[i].ProcessName)
+                    if ("adb" == processes[i].ProcessName)
                     {
-                        try { processs[i].Kill(); } catch { }
+                        try { processes[i].Kill(); } catch { }
                     }
 
 
                 }
             }
-            catch (Exception ex)
+            catch
             {
 
             }
@@ -207,7 +206,7 @@ namespace FastCat.Views.MainViews
 
         private void 打开官网ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start("www.vendor-site.example");
+            Process.Start("www.vendor-site.example");
         }
 
         private void 关于ToolStripMenuItem_Click(object sender, EventArgs e)
@@ -700,9 +699,9 @@ namespace FastCat.Views.MainViews
                         using (var vidKey = usb.OpenSubKey(vidStr))
                         {
                             if (vidKey == null) continue;
-                            foreach (var ortStr in vidKey.GetSubKeyNames())
+                            foreach (var instanceStr in vidKey.GetSubKeyNames())
                             {
-                                using (var devKey = vidKey.OpenSubKey(ortStr))
+                                using (var devKey = vidKey.OpenSubKey(instanceStr))
                                 {
                                     if (devKey == null) continue;
                                     var driverGuidRaw = devKey.GetValue("Driver") as string;
