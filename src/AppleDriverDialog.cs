@@ -50,7 +50,7 @@ namespace FastCat.Views.MainViews
             AcceptButton = primaryButton;
             // Esc maps to "No" in the install prompt and to "OK" in the notice. secondaryButton is
             // null in the notice, so it is used only when installPrompt is true.
-            CancelButton = installPrompt ? (IButtonControl)secondaryButton : primaryButton;
+            CancelButton = installPrompt ? secondaryButton : primaryButton;
             // The region is set again once the dialog is shown, because DPI scaling can change the
             // size after construction.
             Shown += (s, e) =>

@@ -164,7 +164,7 @@ namespace FastCat.Views.MainViews
             // within dailyBytes.
             AppendBounded(file, addition, dailyBytes * 3 / 4, false);
             string criticalFile = DayFile(root, day, true);
-            bool critical = System.Text.RegularExpressions.Regex.IsMatch(entry.Key, @"(?i)\b(warn(?:ing)?|error|fail(?:ed|ure)?|disconnect(?:ed)?|connected|accepted|closed|start(?:ed|ing)?|stop(?:ped|ping)?|panic|timeout|timed out)\b|失败|断开|异常|超时|已连接|启动|停止");
+            bool critical = Regex.IsMatch(entry.Key, @"(?i)\b(warn(?:ing)?|error|fail(?:ed|ure)?|disconnect(?:ed)?|connected|accepted|closed|start(?:ed|ing)?|stop(?:ped|ping)?|panic|timeout|timed out)\b|失败|断开|异常|超时|已连接|启动|停止");
             // The same key within 10 seconds is not re-recorded. The At >= check stops a clock
             // moved backwards from suppressing it.
             if (critical && entry.Key == lastCriticalText && entry.At >= lastCriticalAt && entry.At - lastCriticalAt < TimeSpan.FromSeconds(10)) critical = false;
@@ -218,7 +218,7 @@ namespace FastCat.Views.MainViews
         {
             using (FileStream raw = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                byte[] data = new byte[(int)Math.Min((long)bytes, raw.Length)]; int count = raw.Read(data, 0, data.Length);
+                byte[] data = new byte[(int)Math.Min(bytes, raw.Length)]; int count = raw.Read(data, 0, data.Length);
                 while (count > 0 && data[count - 1] != 10) count--;
                 return Utf8.GetString(data, 0, count);
             }
