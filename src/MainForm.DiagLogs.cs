@@ -59,7 +59,7 @@ namespace FastCat.Views.MainViews
                             AppendDiagnosticBuildMetadata(metadata);
                             return metadata.ToString();
                         },
-                        4 * 1024 * 1024, 7);
+                        DailyDiagnosticLog.DefaultDailyBytes, 7);
                     AppDomain.CurrentDomain.ProcessExit += delegate
                     {
                         _dailyCoreLog.Flush(1500);
@@ -81,21 +81,21 @@ namespace FastCat.Views.MainViews
         /// </summary>
         private void InitDiagLog()
         {
-            // 1) 元事件：确认收集器活着
+            // 元事件：确认收集器活着
             DiagAppendCore("gui", "diagnostic logging started");
 
-            // 2) 确保目标目录存在
+            // 确保目标目录存在
             try { DiagDir(); } catch { }
 
-            // 3) 防火墙放行
+            // 防火墙放行
             EnsureDiagFirewallRule();
 
-            // 4) 启动 TCP 服务器；{ DiagPort } 是手机端的「上传诊断日志」回传端口，必须常开
+            // 启动 TCP 服务器；{ DiagPort } 是手机端的「上传诊断日志」回传端口，必须常开
             StartDiagServer();
-            // 4.1) Windows 菜单入口
+            // Windows 菜单入口
             InitDiagMenu();
 
-            // 5) 启动标记
+            // 启动标记
             LogIOS("diag: 日志收集器已启动 :" + DiagPort.ToString() + " -> " + DiagDir(), true);
         }
 
@@ -118,7 +118,7 @@ namespace FastCat.Views.MainViews
                     string savedPath = WriteLocalSnapshot("user_feedback", feedbackTopic, userDescription, reportId);
                     AppState.Toast.Show("问题反馈",
                         savedPath != null ? "反馈编号 " + reportId + "，诊断日志正在上传…" : "反馈生成失败，请稍后重试",
-                        Azylee.WinformSkin.FormUI.Toast.ToastForm.ToastType.info);
+                        ToastForm.ToastType.info);
                 };
 
                 miFeedback.DropDownItems.Add(miUploadNow);
@@ -490,43 +490,36 @@ namespace FastCat.Views.MainViews
         private string WriteLocalSnapshot(string reason, string feedbackTopic,
             string userDescription, string reportId)
         {
-            string frozen;
-            DailyDiagnosticLog daily;
-            DateTime collectedAt;
-            string ts;
-            string machineName;
-            string selectedTopic;
             try
             {
                 if (!IsFeedbackTopic(feedbackTopic)) return null;
                 feedbackTopic = feedbackTopic.Trim().ToLowerInvariant();
                 userDescription = NormalizeFeedbackDescription(userDescription);
 
-                // --- Step 1: 冻结当前状态 ---
-                var bn = new StringBuilder();
-                collectedAt = DateTime.Now;
-                machineName = SafeMachineName();
-                ts = collectedAt.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
-                bn.AppendLine("machine_name        : " + machineName);
-                bn.AppendLine("generated_at        : " + collectedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-                bn.AppendLine("reason              : " + reason);
-                bn.AppendLine("upload_trigger      : user_feedback");
-                bn.AppendLine("report_id           : " + reportId);
-                bn.AppendLine("feedback_topic      : " + feedbackTopic);
-                bn.AppendLine("user_description    : " + (String.IsNullOrEmpty(userDescription) ? "(未填写)" : userDescription));
-                bn.AppendLine("user_consent        : explicit_upload_tap");
-                try { bn.AppendLine("os                  : " + (Environment.OSVersion == null ? null : Environment.OSVersion.ToString()) + " / x64=" + Environment.Is64BitOperatingSystem.ToString()); }
+                // --- 冻结当前状态 ---
+                var snapshot = new StringBuilder();
+                DateTime collectedAt = DateTime.Now;
+                string machineName = SafeMachineName();
+                string ts = collectedAt.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+                snapshot.AppendLine("machine_name        : " + machineName);
+                snapshot.AppendLine("generated_at        : " + collectedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                snapshot.AppendLine("reason              : " + reason);
+                snapshot.AppendLine("upload_trigger      : user_feedback");
+                snapshot.AppendLine("report_id           : " + reportId);
+                snapshot.AppendLine("feedback_topic      : " + feedbackTopic);
+                snapshot.AppendLine("user_description    : " + (String.IsNullOrEmpty(userDescription) ? "(未填写)" : userDescription));
+                snapshot.AppendLine("user_consent        : explicit_upload_tap");
+                try { snapshot.AppendLine("os                  : " + (Environment.OSVersion == null ? null : Environment.OSVersion.ToString()) + " / x64=" + Environment.Is64BitOperatingSystem.ToString()); }
                 catch { }
-                bn.AppendLine("relay_port          : 41573");
-                bn.AppendLine("diag_port           : " + DiagPort.ToString());
-                bn.AppendLine("local_ipv4          : " + LocalIPv4Summary());
-                bn.AppendLine("connected_devices   : " + ConnectedDevicesSummary());
-                bn.AppendLine("adb_ready_devices   : " + adbReady.Count.ToString(CultureInfo.InvariantCulture));
-                bn.AppendLine("relay_clients       : " + relayOnline.ToString(CultureInfo.InvariantCulture));
+                snapshot.AppendLine("relay_port          : 41573");
+                snapshot.AppendLine("diag_port           : " + DiagPort.ToString());
+                snapshot.AppendLine("local_ipv4          : " + LocalIPv4Summary());
+                snapshot.AppendLine("connected_devices   : " + ConnectedDevicesSummary());
+                snapshot.AppendLine("adb_ready_devices   : " + adbReady.Count.ToString(CultureInfo.InvariantCulture));
+                snapshot.AppendLine("relay_clients       : " + relayOnline.ToString(CultureInfo.InvariantCulture));
 
-                frozen = bn.ToString();
-                selectedTopic = feedbackTopic;
-                daily = DailyCoreLog();
+                string frozen = snapshot.ToString();
+                DailyDiagnosticLog daily = DailyCoreLog();
 
                 // --- 反馈上传 ---
                 ThreadPool.QueueUserWorkItem(delegate
@@ -555,7 +548,7 @@ namespace FastCat.Views.MainViews
                         }
 
                         UploadToServer("windows", machineName, "", "local",
-                            "user_feedback", reportId, selectedTopic, uploadBody);
+                            "user_feedback", reportId, feedbackTopic, uploadBody);
                     }
                     catch (Exception x)
                     {
@@ -566,7 +559,7 @@ namespace FastCat.Views.MainViews
                                 BeginInvoke(new Action(delegate
                                 {
                                     AppState.Toast.Show("问题反馈", "反馈生成失败，请稍后重试",
-                                        Azylee.WinformSkin.FormUI.Toast.ToastForm.ToastType.info);
+                                        ToastForm.ToastType.info);
                                 }));
                         }
                         catch { }
